@@ -4,7 +4,11 @@ using MelonLoader;
 using ScheduleOne;
 using ScheduleOne.DevUtilities;
 using SuperGrow.Patches;
+using SuperGrow.Utils;
 using UnityEngine;
+
+[assembly: MelonInfo(typeof(SuperGrow.Core), Constants.MOD_NAME, Constants.MOD_VERSION, Constants.MOD_AUTHOR)]
+[assembly: MelonGame(Constants.Game.GAME_STUDIO, Constants.Game.GAME_NAME)]
 
 namespace SuperGrow
 {

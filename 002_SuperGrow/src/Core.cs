@@ -2,11 +2,15 @@ using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using SuperGrow.Patches;
+using SuperGrow.Utils;
 using System;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+
+[assembly: MelonInfo(typeof(SuperGrow.Core), Constants.MOD_NAME, Constants.MOD_VERSION, Constants.MOD_AUTHOR)]
+[assembly: MelonGame(Constants.Game.GAME_STUDIO, Constants.Game.GAME_NAME)]
 
 namespace SuperGrow
 {

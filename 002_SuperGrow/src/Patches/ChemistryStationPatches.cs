@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 
-using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.ItemFramework;
@@ -620,6 +619,18 @@ static StationRecipeEntry TryGetSelectedRecipeEntry(ChemistryStationInterface ca
     }
 
     return null;
+}
+
+static string SafeGetRecipeEntryTitle(StationRecipeEntry entry)
+{
+    try
+    {
+        return entry?.TitleLabel != null ? (entry.TitleLabel.text ?? "<null>") : "<null>";
+    }
+    catch
+    {
+        return "<error>";
+    }
 }
 
 static bool SafeGetBeginInteractable(ChemistryStationInterface canvas)

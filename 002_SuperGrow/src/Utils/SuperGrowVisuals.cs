@@ -1,7 +1,6 @@
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace SuperGrow.Utils
 {
