@@ -32,10 +32,10 @@ namespace MelonLoader
             return category;
         }
 
-        /// <summary>Writes every category and entry back to the file.</summary>
+        /// <summary>Writes every category and entry back to the file; other tables in it stay.</summary>
         public static void Save()
         {
-            TomlDocument document = TomlDocument.CreateEmpty();
+            TomlDocument document = File.Exists(FilePath) ? TomlParser.ParseFile(FilePath) : TomlDocument.CreateEmpty();
             foreach (var category in Categories)
             {
                 var table = new TomlTable { ForceNoInline = true };

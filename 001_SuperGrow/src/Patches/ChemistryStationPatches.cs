@@ -23,6 +23,9 @@ namespace SuperGrow.Patches
     [HarmonyPatch]
     internal static class ChemistryStationPatches
     {
+        // In the wrong game runtime nothing is patched, so the disabled mod registers nothing.
+        private static bool Prepare() => !MelonUtils.IsGameIl2Cpp();
+
         /// <summary>
         /// Built once and shared by every chemistry station interface. It stays null until all
         /// three base additives and the supergrow definition resolve.

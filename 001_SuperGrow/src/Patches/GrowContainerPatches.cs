@@ -21,6 +21,9 @@ namespace SuperGrow.Patches
     [HarmonyPatch]
     internal static class GrowContainerPatches
     {
+        // In the wrong game runtime nothing is patched, so the disabled mod registers nothing.
+        private static bool Prepare() => !MelonUtils.IsGameIl2Cpp();
+
         /// <summary>
         /// This must match the ID the trash prefab was registered under in TrashManager, or
         /// GetTrashPrefab returns null and the pourable keeps the template's own bottle.

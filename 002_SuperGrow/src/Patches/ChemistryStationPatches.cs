@@ -21,6 +21,8 @@ namespace SuperGrow.Patches
     [HarmonyPatch]
     static partial class ChemistryStationPatches
     {
+        // In the wrong game runtime nothing is patched, so the disabled mod registers nothing.
+        static bool Prepare() => MelonUtils.IsGameIl2Cpp();
         static StationRecipe _superGrowRecipe;
         static bool _additivesPatched = false;
         static bool _loggedMissingStationItemTemplate = false;

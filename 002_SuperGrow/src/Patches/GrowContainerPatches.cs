@@ -29,6 +29,9 @@ namespace SuperGrow.Patches;
 [HarmonyPatch]
 internal static class GrowContainerPatches
 {
+    // In the wrong game runtime nothing is patched, so the disabled mod registers nothing.
+    private static bool Prepare() => MelonUtils.IsGameIl2Cpp();
+
     private const string SuperGrowBottleTrashId = "supergrow_bottle";
     private static bool _loggedGrowContainerTrashPrefabAssignException;
     /// <summary>

@@ -25,8 +25,8 @@ namespace UnityEngine
         : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
 #endif
     {
-        private static int _lastInstanceId;
-        private readonly int _instanceId = ++_lastInstanceId;
+        internal static int _lastInstanceId;
+        internal int _instanceId = ++_lastInstanceId;
         private string _name = "";
         internal bool Destroyed;
 
@@ -265,6 +265,7 @@ namespace UnityEngine
         internal Component CloneFor(GameObject owner)
         {
             var clone = (Component)MemberwiseClone();
+            clone._instanceId = ++_lastInstanceId;
             clone.gameObject = owner;
             clone._awoken = false;
             clone.Started = false;
@@ -275,7 +276,8 @@ namespace UnityEngine
         /// <summary>What a copy must not share with its original.</summary>
         internal virtual void OnCloned() { }
 
-        /// <summary>Points references (and arrays of them) at the copied hierarchy's counterparts.</summary>
+        /// <summary>Gives the copy arrays and lists of its own, and points references at the copied
+        /// hierarchy's counterparts.</summary>
         internal void RemapReferences(System.Collections.Generic.Dictionary<Object, Object> map)
         {
             for (Type type = GetType(); type != typeof(Component); type = type.BaseType)
@@ -287,13 +289,16 @@ namespace UnityEngine
                     {
                         field.SetValue(this, counterpart);
                     }
-                    else if (value is Array array && typeof(Object).IsAssignableFrom(field.FieldType.GetElementType()))
+                    else if (value is System.Collections.IList list)
                     {
-                        var copy = (Array)array.Clone();
-                        for (int i = 0; i < copy.Length; i++)
+                        var copy = list is Array array ? (System.Collections.IList)array.Clone() : (System.Collections.IList)Activator.CreateInstance(list.GetType());
+                        for (int i = 0; i < list.Count; i++)
                         {
-                            if (copy.GetValue(i) is Object element && map.TryGetValue(element, out var mapped))
-                                copy.SetValue(mapped, i);
+                            object element = list[i] is Object o && map.TryGetValue(o, out var mapped) ? mapped : list[i];
+                            if (copy is Array)
+                                copy[i] = element;
+                            else
+                                copy.Add(element);
                         }
                         field.SetValue(this, copy);
                     }

@@ -169,6 +169,7 @@ namespace ScheduleOne.UI.Stations
                 if (definition.StationItem == null)
                     continue;
                 var mixerItem = Object.Instantiate(definition.StationItem.gameObject).GetComponent<StationItem>();
+                mixerItem.transform.SetParent(ChemistryStation.transform, false);
                 mixerItem.Initialize(definition);
                 mixerItems.Add(mixerItem);
             }
