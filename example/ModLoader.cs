@@ -2,6 +2,8 @@
 // its MelonInfo names, apply its Harmony patches, initialise it, then pass on scene loads and frames.
 using System.IO;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Runtime.Loader;
 using HarmonyLib;
 using MelonLoader;
@@ -16,7 +18,16 @@ namespace SuperGrow.Example
         public ModLoader(string modFile, bool gameIsIl2Cpp)
         {
             MelonUtils.SetGameRuntime(gameIsIl2Cpp);
-            Assembly assembly = new AssemblyLoadContext(modFile).LoadFromAssemblyPath(Path.GetFullPath(modFile));
+            byte[] image = File.ReadAllBytes(modFile);
+            using (var pe = new PEReader(new MemoryStream(image)))
+            {
+                // Harmony finds patch methods again by their module's id: a new id for each load
+                // keeps the sessions of one process (the tests) apart.
+                MetadataReader metadata = pe.GetMetadataReader();
+                byte[] mvid = metadata.GetGuid(metadata.GetModuleDefinition().Mvid).ToByteArray();
+                Guid.NewGuid().ToByteArray().CopyTo(image, image.AsSpan().IndexOf(mvid));
+            }
+            Assembly assembly = new AssemblyLoadContext(modFile).LoadFromStream(new MemoryStream(image));
             var info = assembly.GetCustomAttribute<MelonInfoAttribute>()
                 ?? throw new InvalidOperationException(modFile + " has no MelonInfo: the loader cannot start it");
             Mod = (MelonMod)Activator.CreateInstance(info.SystemType);
