@@ -115,13 +115,16 @@ namespace SuperGrow.Tests
         }
 
         [Fact]
-        public void APourOfSuperGrowReskinsTheOneTrashItMakes_EvenFromAPlainPourable()
+        public void APourOfSuperGrowReskinsOnlyTheTrashItsRemoveItemMakes()
         {
             using var game = new TestGame();
             var main = game.Main();
-            main.Inventory.Items.Add(new ItemInstance(TestGame.SuperGrow, 2));
+            main.Inventory.Items.Add(new ItemInstance(TestGame.SuperGrow, 3));
             var plainPour = ((Equippable_Additive)game.Content.Pgr.Equippable).PourablePrefab;
+            var noTrashPour = Object.Instantiate(plainPour.gameObject).GetComponent<Pourable>();
+            noTrashPour.TrashItem = null;
             Assert.True(new GrowContainerPourTask(game.PlacePot(), new ItemInstance(TestGame.SuperGrow, 1), plainPour).Pour(out _));
+            Assert.True(new GrowContainerPourTask(game.PlacePot(), new ItemInstance(TestGame.SuperGrow, 1), noTrashPour).Pour(out _));
             main.TrashManager.CreateTrashItemInternal("pgr", default);
 
             var trash = main.TrashManager.TrashItems;

@@ -107,12 +107,13 @@ namespace SuperGrow.Patches
 
         /// <summary>
         /// Clears the recipe and the one-shot log flags so that the next interface Awake rebuilds
-        /// the recipe from current settings. The trash prefab caches, pourable caches and the
-        /// injected flag are kept.
+        /// the recipe from current settings, and the injected flag so that the next scene's
+        /// TrashManager gains the bottle trash too. The trash prefab and pourable caches are kept.
         /// </summary>
         public static void Reset()
         {
             _superGrowRecipe = null;
+            _monoTrashPrefabsInjected = false;
             _additivesPatched = false;
             _loggedMissingStationItemTemplate = false;
             _loggedRegistryStart = false;
@@ -702,7 +703,7 @@ namespace SuperGrow.Patches
         private static void EnsureMonoBottleTrashPrefabsInjected(TrashManager manager)
         {
             // Can run from both TrashManager.Start and the lazy lookup. The flag keeps injection
-            // to a single successful run.
+            // to a single successful run until Reset.
             if (_monoTrashPrefabsInjected || manager == null)
             {
                 return;

@@ -84,7 +84,8 @@ namespace Il2CppScheduleOne.PlayerTasks.Tasks
 namespace ScheduleOne.PlayerTasks.Tasks
 #endif
 {
-    /// <summary>Pours an equipped additive into a pot, then takes the item and leaves its bottle.</summary>
+    /// <summary>Pours an equipped additive into a pot, then takes the item and leaves its bottle
+    /// (when its pourable has trash).</summary>
     public class GrowContainerPourTask
     {
         private readonly GrowContainer _pot;
@@ -113,7 +114,8 @@ namespace ScheduleOne.PlayerTasks.Tasks
         public void RemoveItem()
         {
             PlayerInventory.Instance.RemoveAmountOfItem(_item.Definition.ID, 1);
-            TrashManager.Instance.CreateTrashItemInternal(_pourable.TrashItem.ID, _pot.transform.position);
+            if (_pourable.TrashItem != null)
+                TrashManager.Instance.CreateTrashItemInternal(_pourable.TrashItem.ID, _pot.transform.position);
             Object.Destroy(_pourable.gameObject);
         }
     }
