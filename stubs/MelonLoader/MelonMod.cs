@@ -20,28 +20,17 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     /// <summary>Names the game (developer and name) that the mod is for.</summary>
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class MelonGameAttribute : Attribute
     {
-        public MelonGameAttribute(string developer, string name)
-        {
-            Developer = developer;
-            Name = name;
-        }
-
-        public string Developer { get; }
-        public string Name { get; }
+        public MelonGameAttribute(string developer, string name) { }
     }
 
     public static class MelonUtils

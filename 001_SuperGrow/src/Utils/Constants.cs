@@ -5,7 +5,7 @@ namespace SuperGrow.Utils
         // Mod Info
         public const string MOD_NAME = "SuperGrow";
         /// <summary>
-        /// Not read by the code shown here.
+        /// Read by the MelonInfo attribute in Core, which tells the loader the mod's version.
         /// </summary>
         public const string MOD_VERSION = "1.3.5";
         public const string MOD_AUTHOR = "BriteLio";

@@ -31,7 +31,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public sealed class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] items) : base((T[])items.Clone()) { }
 
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => items == null ? null : new Il2CppReferenceArray<T>(items);
@@ -41,9 +40,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public sealed class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
     {
         public Il2CppStructArray(long size) : base(new T[size]) { }
-        public Il2CppStructArray(T[] items) : base((T[])items.Clone()) { }
 
-        public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new Il2CppStructArray<T>(items);
         public static implicit operator T[](Il2CppStructArray<T> array) => array?.ToArray();
     }
 }

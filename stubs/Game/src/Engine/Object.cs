@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine's object model: objects, game objects, components and transforms,
 // kept in memory with nothing drawn. Own code written from the mod's, the game's and the host's
 // calls; the engine itself is not rebuilt.
-using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -10,13 +9,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
@@ -307,9 +299,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class ScriptableObject : Object
     {

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's player: scene loads, frames, resources. The host (the example and
 // the tests) drives these as the engine's player loop would.
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -44,9 +43,7 @@ namespace UnityEngine
 
     public sealed class WaitForSeconds
     {
-        public WaitForSeconds(float seconds) => Seconds = seconds;
-
-        public float Seconds { get; }
+        public WaitForSeconds(float seconds) { }
     }
 }
 

@@ -156,8 +156,6 @@ namespace UnityEngine
         public void SetColor(string propertyName, Color value) => _properties[propertyName] = value;
 
         public Texture GetTexture(string propertyName) => _properties.TryGetValue(propertyName, out var v) ? v as Texture : null;
-
-        public Color GetColor(string propertyName) => _properties.TryGetValue(propertyName, out var v) && v is Color c ? c : default;
     }
 
     public class Renderer : Component

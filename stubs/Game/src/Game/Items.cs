@@ -58,27 +58,13 @@ namespace ScheduleOne.Core.Items.Framework
 {
     public enum EItemCategory
     {
-        Product,
-        Packaging,
         Growing,
-        Tools,
-        Furniture,
-        Lighting,
-        Cash,
-        Consumable,
-        Equipment,
-        Ingredient,
-        Decoration,
-        Clothing
+        Ingredient
     }
 
     public enum ELegalStatus
     {
-        Legal,
-        ControlledSubstance,
-        LowSeverityDrug,
-        ModerateSeverityDrug,
-        HighSeverityDrug
+        Legal
     }
 }
 

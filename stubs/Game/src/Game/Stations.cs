@@ -101,11 +101,9 @@ namespace ScheduleOne.UI.Stations
 
     public class StationInterface<T> : MonoBehaviour where T : StationInterface<T>
     {
-        public bool IsOpen;
-
-        /// <summary>A station's interface starts closed.</summary>
+        /// <summary>The interface is ready from its Awake; Start has nothing left to do here.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        protected void Start() => IsOpen = false;
+        protected void Start() { }
     }
 
     public class StationRecipeEntry : MonoBehaviour
@@ -139,11 +137,7 @@ namespace ScheduleOne.UI.Stations
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Open(ChemistryStation station)
-        {
-            ChemistryStation = station;
-            IsOpen = true;
-        }
+        public void Open(ChemistryStation station) => ChemistryStation = station;
 
         /// <summary>Selects the entry; Begin can be pressed when the station holds its ingredients.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
