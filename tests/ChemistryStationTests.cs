@@ -114,6 +114,8 @@ namespace SuperGrow.Tests
             Assert.True(TestGame.ShowsSuperGrow(superGrowBottle));
             Assert.Equal("Body=Acid_Body,Label=Acid_Label,Lid=Acid_Lid", TestGame.Meshes(main.TrashManager.GetTrashPrefab("acid").gameObject));
             Assert.False(TestGame.ShowsSuperGrow(main.TrashManager.GetTrashPrefab("pgr").gameObject));
+            Assert.All(prefabs.Skip(4), p => Assert.False(p.gameObject.activeInHierarchy));
+            Assert.True(main.TrashManager.CreateTrashItemInternal("supergrow_bottle", default).gameObject.activeInHierarchy);
 
             game.Session.LoadMenu();
             Assert.Equal(8, ((TrashItem[])game.Main().TrashManager.TrashPrefabs).Select(p => p.ID).Distinct().Count());

@@ -11,7 +11,7 @@ namespace SuperGrow.Tests
             new GrowContainerPourTask(pot, new ItemInstance(additive, 1), TestGame.Equip(additive).PourablePrefab).Pour(out reason);
 
         [Fact]
-        public void APotAllowsSuperGrowOnce_AndANullListBecomesSuperGrowAlone()
+        public void APotAllowsSuperGrowOnce_AndANullListStillAllowsEveryAdditive()
         {
             using var game = new TestGame();
             game.Main();
@@ -22,7 +22,8 @@ namespace SuperGrow.Tests
 
             pot.AllowedAdditives = null;
             pot.InitializeGridItem();
-            Assert.Equal(new[] { "supergrow" }, Allowed(pot));
+            Assert.Null(pot.AllowedAdditives);
+            Assert.True(pot.CanApplyAdditive(game.Content.Pgr, out _));
         }
 
         [Fact]

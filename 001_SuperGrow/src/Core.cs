@@ -30,7 +30,7 @@ namespace SuperGrow
         public override void OnInitializeMelon()
         {
             Instance = this;
-            if (MelonUtils.IsGameIl2Cpp())
+            if (MelonUtils.IsGameIl2Cpp() != IsIl2CppBuild)
             {
                 _disabled = true;
                 var expectedBuild = MelonUtils.IsGameIl2Cpp() ? "SuperGrow_Il2Cpp.dll" : "SuperGrow_Mono.dll";

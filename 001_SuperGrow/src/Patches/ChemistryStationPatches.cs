@@ -72,6 +72,7 @@ namespace SuperGrow.Patches
             AccessTools.FieldRefAccess<TrashItem, string>("Id");
 
         private static bool _monoTrashPrefabsInjected;
+        private static GameObject _monoTrashPrefabRoot;
         private static bool _loggedMonoTrashPrefabInjectionException;
 
         /// <summary>
@@ -745,9 +746,17 @@ namespace SuperGrow.Patches
                     var cloneGo = UnityEngine.Object.Instantiate(sourceGo);
                     cloneGo.name = "SuperGrow_" + additiveId + "_TrashPrefab";
                     // Instantiate copies the source's active state, and this line keeps it
-                    // explicit. DontDestroyOnLoad keeps the clone usable as a prefab after scene
-                    // loads.
+                    // explicit, so trash spawned from the clone is born active. Parenting to an
+                    // inactive holder keeps the clone itself out of the live world, and
+                    // DontDestroyOnLoad keeps it usable as a prefab after scene loads.
                     cloneGo.SetActive(sourceGo.activeSelf);
+                    if (_monoTrashPrefabRoot == null)
+                    {
+                        _monoTrashPrefabRoot = new GameObject("SuperGrow_TrashPrefabCache");
+                        _monoTrashPrefabRoot.SetActive(false);
+                        UnityEngine.Object.DontDestroyOnLoad(_monoTrashPrefabRoot);
+                    }
+                    cloneGo.transform.SetParent(_monoTrashPrefabRoot.transform, false);
                     UnityEngine.Object.DontDestroyOnLoad(cloneGo);
 
                     var cloneTrash = cloneGo.GetComponent<TrashItem>();

@@ -107,8 +107,9 @@ namespace SuperGrow.Patches
                     }
                 }
 
-                // A null list is treated as empty, so the result holds SuperGrow alone, e.g. null
-                // becomes a one-element array and three entries become four.
+                // A null or empty list accepts every additive and is left as it is; otherwise
+                // SuperGrow is appended, e.g. three entries become four.
+                if (container.AllowedAdditives == null || container.AllowedAdditives.Length == 0) return;
                 var baseAdditives = container.AllowedAdditives ?? System.Array.Empty<AdditiveDefinition>();
                 var newAdditives = new AdditiveDefinition[baseAdditives.Length + 1];
                 System.Array.Copy(baseAdditives, newAdditives, baseAdditives.Length);

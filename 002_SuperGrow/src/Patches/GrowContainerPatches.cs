@@ -103,8 +103,12 @@ internal static class GrowContainerPatches
             }
 
             var current = container.AllowedAdditives;
-            // A null list counts as empty, so the new list then holds only SuperGrow.
+            // A null or empty list accepts every additive, so it is left as it is.
             var currentLength = current?.Length ?? 0;
+            if (currentLength == 0)
+            {
+                return;
+            }
 
             for (var i = 0; i < currentLength; i++)
             {
