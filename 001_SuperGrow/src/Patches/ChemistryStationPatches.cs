@@ -268,7 +268,7 @@ namespace SuperGrow.Patches
 
         [HarmonyPatch(typeof(ChemistryStationInterface), "BeginTask")]
         [HarmonyPrefix]
-        private static void ChemistryStationInterface_BeginButtonPressed_Prefix(ChemistryStationInterface __instance)
+        private static void ChemistryStationInterface_BeginTask_Prefix(ChemistryStationInterface __instance)
         {
             try
             {
@@ -309,7 +309,7 @@ namespace SuperGrow.Patches
 
         [HarmonyPatch(typeof(ChemistryStationInterface), "BeginTask")]
         [HarmonyPostfix]
-        private static void ChemistryStationInterface_BeginButtonPressed_Postfix(ChemistryStationInterface __instance)
+        private static void ChemistryStationInterface_BeginTask_Postfix(ChemistryStationInterface __instance)
         {
             try
             {

@@ -513,7 +513,7 @@ namespace SuperGrow.Patches
 
         [HarmonyPatch(typeof(ChemistryStationInterface), "BeginTask")]
         [HarmonyPrefix]
-        static void ChemistryStationInterface_BeginButtonPressed_Prefix(ChemistryStationInterface __instance)
+        static void ChemistryStationInterface_BeginTask_Prefix(ChemistryStationInterface __instance)
         {
             try
             {
@@ -548,7 +548,7 @@ namespace SuperGrow.Patches
 
         [HarmonyPatch(typeof(ChemistryStationInterface), "BeginTask")]
         [HarmonyPostfix]
-        static void ChemistryStationInterface_BeginButtonPressed_Postfix(ChemistryStationInterface __instance)
+        static void ChemistryStationInterface_BeginTask_Postfix(ChemistryStationInterface __instance)
         {
             try
             {
