@@ -912,14 +912,14 @@ namespace SuperGrow.Patches
                 return false;
             }
 
-            Transform bT = beakerT.parent;
-            if (bT == null || !bT.name.StartsWith("Beaker", StringComparison.OrdinalIgnoreCase))
+            Transform beakerRootT = beakerT.parent;
+            if (beakerRootT == null || !beakerRootT.name.StartsWith("Beaker", StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
 
             // This asset lives under a ChemistryStation prefab.
-            for (Transform t = bT; t != null; t = t.parent)
+            for (Transform t = beakerRootT; t != null; t = t.parent)
             {
                 if (t.name != null && t.name.IndexOf("ChemistryStation", StringComparison.OrdinalIgnoreCase) >= 0)
                 {

@@ -225,15 +225,15 @@ namespace SuperGrow.Patches
                 // TrashPrefabs is copied into a new array one larger per addition, keeping the
                 // existing entries first. For example 12 vanilla prefabs plus 4 additions gives
                 // 16.
-                var currentFields = manager.TrashPrefabs;
-                var currentCount = currentFields?.Length ?? 0;
-                var newFields = new TrashItem[currentCount + additions.Count];
+                var currentPrefabs = manager.TrashPrefabs;
+                var currentCount = currentPrefabs?.Length ?? 0;
+                var newPrefabs = new TrashItem[currentCount + additions.Count];
                 for (var i = 0; i < currentCount; i++)
-                    newFields[i] = currentFields[i];
+                    newPrefabs[i] = currentPrefabs[i];
                 for (var i = 0; i < additions.Count; i++)
-                    newFields[currentCount + i] = additions[i];
+                    newPrefabs[currentCount + i] = additions[i];
 
-                manager.TrashPrefabs = new Il2CppReferenceArray<TrashItem>(newFields);
+                manager.TrashPrefabs = new Il2CppReferenceArray<TrashItem>(newPrefabs);
                 _il2cppTrashPrefabsEnsuredForManagerId = id;
             }
             catch (Exception ex)
@@ -1085,27 +1085,27 @@ static bool IsChemistryBeakerFillable(Fillable fillable)
     var container = fillable.LiquidContainer;
     if (container == null)
         return false;
-    var beakerGo = container.transform;
-    if (beakerGo == null)
+    var liquidTransform = container.transform;
+    if (liquidTransform == null)
         return false;
 
-    if (!string.Equals(beakerGo.name, "Liquid", StringComparison.OrdinalIgnoreCase))
+    if (!string.Equals(liquidTransform.name, "Liquid", StringComparison.OrdinalIgnoreCase))
         return false;
 
-    var beakerGameObject = beakerGo.parent;
-    if (beakerGameObject == null)
+    var beakerTransform = liquidTransform.parent;
+    if (beakerTransform == null)
         return false;
-    if (!string.Equals(beakerGameObject.name, "Beaker", StringComparison.OrdinalIgnoreCase))
+    if (!string.Equals(beakerTransform.name, "Beaker", StringComparison.OrdinalIgnoreCase))
         return false;
 
-    var chemistryRoot = beakerGameObject.parent;
-    if (chemistryRoot == null)
+    var beakerRoot = beakerTransform.parent;
+    if (beakerRoot == null)
         return false;
-    if (!chemistryRoot.name.StartsWith("Beaker", StringComparison.OrdinalIgnoreCase))
+    if (!beakerRoot.name.StartsWith("Beaker", StringComparison.OrdinalIgnoreCase))
         return false;
 
     // Require a "ChemistryStation" ancestor.
-    for (var probe = chemistryRoot; probe != null; probe = probe.parent)
+    for (var probe = beakerRoot; probe != null; probe = probe.parent)
     {
         if (probe.name != null && probe.name.IndexOf("ChemistryStation", StringComparison.OrdinalIgnoreCase) >= 0)
             return true;
@@ -1200,15 +1200,15 @@ static void SwapStationItemVisualsById(string id, StationItem stationItem)
 
     try
     {
-        var beakerTo = FindStationItemBottleContainer(stationItem);
-        if (beakerTo == null)
+        var bottleContainer = FindStationItemBottleContainer(stationItem);
+        if (bottleContainer == null)
             return;
 
-        SwapBottleMeshesAndMaterials(pourablePrefab, beakerTo);
+        SwapBottleMeshesAndMaterials(pourablePrefab, bottleContainer);
 
         if (isSuperGrow)
         {
-            var renderers = beakerTo.GetComponentsInChildren<UnityEngine.Renderer>(true);
+            var renderers = bottleContainer.GetComponentsInChildren<UnityEngine.Renderer>(true);
             ApplySuperGrowMaterialsToRenderers(renderers);
         }
 
