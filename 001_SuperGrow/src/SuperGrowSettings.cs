@@ -1,4 +1,5 @@
 using MelonLoader;
+using SuperGrow.Utils;
 
 namespace SuperGrow
 {
@@ -62,19 +63,19 @@ namespace SuperGrow
 
             YieldMultiplier = _prefsCategory.CreateEntry(
                 identifier: "YieldMultiplier",
-                default_value: 1.5f,
+                default_value: Constants.DefaultEffects.YIELD_MULTIPLIER,
                 display_name: "Yield Multiplier",
                 description: "Yield multiplier applied to plants (1.5 = 50% more yield)");
 
             InstantGrowth = _prefsCategory.CreateEntry(
                 identifier: "InstantGrowth",
-                default_value: 0.5f,
+                default_value: Constants.DefaultEffects.INSTANT_GROWTH,
                 display_name: "Instant Growth",
                 description: "Instant growth progress (0.5 = 50% instant growth)");
 
             QualityChange = _prefsCategory.CreateEntry(
                 identifier: "QualityChange",
-                default_value: 1f,
+                default_value: Constants.DefaultEffects.QUALITY_CHANGE,
                 display_name: "Quality Change",
                 description: "Quality modifier applied to plants");
 

@@ -76,21 +76,21 @@ namespace SuperGrow
 
             YieldMultiplier = _prefsCategory.CreateEntry(
                 "YieldMultiplier",
-                1.5f,
+                Constants.DefaultEffects.YIELD_MULTIPLIER,
                 "Yield Multiplier",
                 "Yield multiplier applied to plants (1.5 = 50% more yield)"
             );
 
             InstantGrowth = _prefsCategory.CreateEntry(
                 "InstantGrowth",
-                0.5f,
+                Constants.DefaultEffects.INSTANT_GROWTH,
                 "Instant Growth",
                 "Instant growth progress (0.5 = 50% instant growth)"
             );
 
             QualityChange = _prefsCategory.CreateEntry(
                 "QualityChange",
-                1f,
+                Constants.DefaultEffects.QUALITY_CHANGE,
                 "Quality Change",
                 "Quality modifier applied to plants"
             );
@@ -194,13 +194,13 @@ namespace SuperGrow
         private void UpdateItemInitialization()
         {
             // Nothing can be checked or registered until the game's registry singleton exists.
-            if (Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Registry>.InstanceExists == false)
+            if (!Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Registry>.InstanceExists)
             {
                 return;
             }
             // The registry is queried again even when the flag is set, since a new registry may no
             // longer hold the item.
-            if (_itemsInitialized == true && Il2CppScheduleOne.Registry.GetItem("supergrow") != null)
+            if (_itemsInitialized && Il2CppScheduleOne.Registry.GetItem("supergrow") != null)
             {
                 return;
             }
@@ -219,7 +219,7 @@ namespace SuperGrow
                 return;
             }
             _itemsInitialized = false;
-            if (SuperGrowWorldState.IsRegistryReady() == false)
+            if (!SuperGrowWorldState.IsRegistryReady())
             {
                 return;
             }

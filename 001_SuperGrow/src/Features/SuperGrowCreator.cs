@@ -23,7 +23,6 @@ namespace SuperGrow.Features
                 // second definition.
                 if (Registry.GetItem("supergrow") != null) return;
                 CreateAdditiveDefinition();
-                bool registered = Registry.GetItem("supergrow") != null;
             }
             catch (Exception ex)
             {
@@ -111,7 +110,7 @@ namespace SuperGrow.Features
             _superGrowDefinition.ID = "supergrow";
             _superGrowDefinition.Name = "SuperGrow";
             _superGrowDefinition.Description = "A powerful growth enhancer combining the effects of PGR, Speed Grow, and Fertilizer. Apply to plants for increased yield, faster growth, and improved quality.";
-            ((UnityEngine.Object)_superGrowDefinition).name = "SuperGrow";
+            _superGrowDefinition.name = "SuperGrow";
 
             // Icon: prefer our mod's SuperGrow icon, falling back to template's icon
             Sprite modIcon = SuperGrowAssets.GetIconSprite();

@@ -110,7 +110,7 @@ namespace SuperGrow.Patches
                 // A null or empty list accepts every additive and is left as it is; otherwise
                 // SuperGrow is appended, e.g. three entries become four.
                 if (container.AllowedAdditives == null || container.AllowedAdditives.Length == 0) return;
-                var baseAdditives = container.AllowedAdditives ?? System.Array.Empty<AdditiveDefinition>();
+                var baseAdditives = container.AllowedAdditives;
                 var newAdditives = new AdditiveDefinition[baseAdditives.Length + 1];
                 System.Array.Copy(baseAdditives, newAdditives, baseAdditives.Length);
                 newAdditives[newAdditives.Length - 1] = supergrow;

@@ -31,7 +31,6 @@ internal static class SuperGrowCreator
             }
 
             CreateAdditiveDefinition();
-            _ = Registry.GetItem("supergrow") != null;
         }
         catch (Exception ex)
         {
